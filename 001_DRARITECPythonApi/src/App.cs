@@ -1,0 +1,7 @@
+namespace DRARITEC.PythonApi {
+    using System.Windows;
+    
+    
+    public partial class App : System.Windows.Application {
+    }
+}

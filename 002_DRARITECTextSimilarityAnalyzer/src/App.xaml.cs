@@ -1,0 +1,7 @@
+namespace DRARITEC.TextSimilarityAnalyzer {
+    /// <summary>
+    /// App
+    /// </summary>
+    public partial class App : System.Windows.Application {
+    }
+}
