@@ -140,7 +140,7 @@ public static class FileHelper
     {
         // 合并所有 object[,] 数据到一个大数组中
         int totalRows = dataList.Sum(arr => arr.GetLength(0));
-        int totalCols = dataList.First().GetLength(1);
+        int totalCols = dataList.Max(arr => arr.GetLength(1));
 
         object[,] mergedArray = new object[totalRows, totalCols];
         int rowIndex = 0;

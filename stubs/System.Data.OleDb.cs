@@ -1,0 +1,122 @@
+// 替身：代替 Microsoft ACE OLE DB 12.0 提供程序与 System.Data.OleDb（只在 Windows 上可用）；只含 FileHelper 用到的成员。
+// 工作簿用 MiniExcel 读取（首行为列名，即 HDR=YES），每个工作表按 ACE 的命名（Sheet1$）载入内存中的 SQLite 数据库，查询在那里执行。
+using System;
+using System.Data;
+using System.Data.Common;
+using System.Linq;
+using Microsoft.Data.Sqlite;
+using MiniExcelLibs;
+
+namespace System.Data.OleDb
+{
+    /// <summary>
+    /// 架构表的种类。
+    /// </summary>
+    public static class OleDbSchemaGuid
+    {
+        public static readonly Guid Tables = new Guid("c8b52229-5cf3-11ce-ade5-00aa0044773d");
+    }
+
+    /// <summary>
+    /// 到一个工作簿的连接：打开时把每个工作表载入内存中的 SQLite 数据库。
+    /// </summary>
+    public class OleDbConnection : IDisposable
+    {
+        private readonly string excelFilePath;
+        private string[] tableNames;
+        internal readonly SqliteConnection Database = new SqliteConnection("Data Source=:memory:");
+
+        public OleDbConnection(string connectionString)
+        {
+            var builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
+            excelFilePath = builder["Data Source"].ToString();
+        }
+
+        public void Open()
+        {
+            tableNames = MiniExcel.GetSheetNames(excelFilePath).Select(sheet => sheet + "$").ToArray();
+            Database.Open();
+            foreach (var tableName in tableNames)
+            {
+                var sheet = MiniExcel.QueryAsDataTable(excelFilePath, useHeaderRow: true, sheetName: tableName.TrimEnd('$'));
+                var columns = sheet.Columns.Cast<DataColumn>().Select(c => Quote(c.ColumnName)).ToArray();
+
+                using (var create = Database.CreateCommand())
+                {
+                    create.CommandText = $"CREATE TABLE {Quote(tableName)} ({string.Join(", ", columns)})";
+                    create.ExecuteNonQuery();
+                }
+
+                foreach (DataRow row in sheet.Rows)
+                {
+                    using (var insert = Database.CreateCommand())
+                    {
+                        insert.CommandText = $"INSERT INTO {Quote(tableName)} VALUES ({string.Join(", ", columns.Select((_, i) => "$p" + i))})";
+                        for (int i = 0; i < columns.Length; i++)
+                        {
+                            insert.Parameters.AddWithValue("$p" + i, row[i]);
+                        }
+                        insert.ExecuteNonQuery();
+                    }
+                }
+            }
+        }
+
+        public DataTable GetOleDbSchemaTable(Guid schema, object[] restrictions)
+        {
+            var table = new DataTable();
+            table.Columns.Add("TABLE_NAME");
+            foreach (var tableName in tableNames)
+            {
+                table.Rows.Add(tableName);
+            }
+            return table;
+        }
+
+        public void Dispose()
+        {
+            Database.Dispose();
+        }
+
+        private static string Quote(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
+    }
+
+    /// <summary>
+    /// 在连接的数据库上执行查询，并把结果填入 DataTable。
+    /// </summary>
+    public class OleDbDataAdapter
+    {
+        private readonly string selectCommandText;
+        private readonly OleDbConnection connection;
+
+        public OleDbDataAdapter(string selectCommandText, OleDbConnection connection)
+        {
+            this.selectCommandText = selectCommandText;
+            this.connection = connection;
+        }
+
+        public int Fill(DataTable dataTable)
+        {
+            using (var command = connection.Database.CreateCommand())
+            {
+                command.CommandText = selectCommandText;
+                using (var reader = command.ExecuteReader())
+                {
+                    for (int i = 0; i < reader.FieldCount; i++)
+                    {
+                        dataTable.Columns.Add(reader.GetName(i), typeof(object));
+                    }
+                    int count = 0;
+                    while (reader.Read())
+                    {
+                        var values = new object[reader.FieldCount];
+                        reader.GetValues(values);
+                        dataTable.Rows.Add(values);
+                        count++;
+                    }
+                    return count;
+                }
+            }
+        }
+    }
+}
