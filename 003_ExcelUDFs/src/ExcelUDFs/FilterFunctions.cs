@@ -215,7 +215,7 @@ namespace ExcelUDFs
         {
             // Numeric comparison against the threshold is strict, so a value equal to the
             // threshold is excluded.
-            return 筛选条件(dataRange, $"{EscapeColumnName(columnName)} > {threshold}", useHeaders);
+            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') > {threshold}", useHeaders);
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace ExcelUDFs
                 [ExcelArgument(Description = "是否使用列标题（默认: FALSE）")] bool useHeaders = false
             )
         {
-            return 筛选条件(dataRange, $"{EscapeColumnName(columnName)} < {threshold}", useHeaders);
+            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') < {threshold}", useHeaders);
         }
 
         /// <summary>
@@ -258,7 +258,7 @@ namespace ExcelUDFs
             )
         {
             // Both ends are inclusive. With min 10 and max 20, the values 10 and 20 are kept.
-            return 筛选条件(dataRange, $"{EscapeColumnName(columnName)} >= {minValue} AND {EscapeColumnName(columnName)} <= {maxValue}", useHeaders);
+            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') >= {minValue} AND Convert({EscapeColumnName(columnName)}, 'System.Double') <= {maxValue}", useHeaders);
         }
 
         /// <summary>
@@ -535,9 +535,9 @@ namespace ExcelUDFs
 
                 // The expression that actually runs is rebuilt here. It reads values only from
                 // segments starting exactly with "min=" or "max=" and defaults to 0 and 100. For
-                // "min=10;max=50" it becomes "Col < 10 OR Col > 50". For "max=50" alone it becomes
-                // "Col < 0 OR Col > 50".
-                condition = $"{EscapeColumnName(columnName)} < {(rules.FirstOrDefault(r => r.StartsWith("min="))?.Split('=')[1].Trim() ?? "0")} OR {EscapeColumnName(columnName)} > {(rules.FirstOrDefault(r => r.StartsWith("max="))?.Split('=')[1].Trim() ?? "100")}";
+                // "min=10;max=50" it becomes "Col < 10 OR Col > 50", with Col converted to a number.
+                // For "max=50" alone it becomes "Col < 0 OR Col > 50".
+                condition = $"Convert({EscapeColumnName(columnName)}, 'System.Double') < {(rules.FirstOrDefault(r => r.StartsWith("min="))?.Split('=')[1].Trim() ?? "0")} OR Convert({EscapeColumnName(columnName)}, 'System.Double') > {(rules.FirstOrDefault(r => r.StartsWith("max="))?.Split('=')[1].Trim() ?? "100")}";
                 return 筛选条件(dataRange, condition, useHeaders);
             }
             catch
@@ -792,7 +792,7 @@ namespace ExcelUDFs
                 double maxValue = table.AsEnumerable()
                                       .Max(row => Convert.ToDouble(row[columnName]));
                 // The range is converted to a table a second time inside 筛选条件.
-                return 筛选条件(dataRange, $"{EscapeColumnName(columnName)} = {maxValue}", useHeaders);
+                return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') = {maxValue}", useHeaders);
             }
             catch
             {
@@ -813,7 +813,7 @@ namespace ExcelUDFs
                 // Mirrors the maximum filter: all rows tied at the minimum are returned.
                 double minValue = table.AsEnumerable()
                                       .Min(row => Convert.ToDouble(row[columnName]));
-                return 筛选条件(dataRange, $"{EscapeColumnName(columnName)} = {minValue}", useHeaders);
+                return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') = {minValue}", useHeaders);
             }
             catch
             {
@@ -941,8 +941,8 @@ namespace ExcelUDFs
                 [ExcelArgument(Description = "是否使用列标题（默认: FALSE）")] bool useHeaders = false
             )
         {
-            // BETWEEN is inclusive at both ends, so the result matches 筛选_介于.
-            return 筛选条件(dataRange, $"{EscapeColumnName(columnName)} BETWEEN {minValue} AND {maxValue}", useHeaders);
+            // Inclusive at both ends: the same condition as 筛选_介于.
+            return 筛选_介于(dataRange, columnName, minValue, maxValue, useHeaders);
         }
 
         [ExcelFunction(Description = "筛选出列中数值总和大于指定值的行")]
@@ -1132,7 +1132,7 @@ namespace ExcelUDFs
             )
         {
             // Zero is included here but excluded from 筛选_正值 and 筛选_负值.
-            return 筛选条件(dataRange, $"{EscapeColumnName(columnName)} >= 0", useHeaders);
+            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') >= 0", useHeaders);
         }
 
         [ExcelFunction(Description = "筛选出列中为负值的行")]
@@ -1143,7 +1143,7 @@ namespace ExcelUDFs
                 [ExcelArgument(Description = "是否使用列标题（默认: FALSE）")] bool useHeaders = false
             )
         {
-            return 筛选条件(dataRange, $"{EscapeColumnName(columnName)} < 0", useHeaders);
+            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') < 0", useHeaders);
         }
 
         [ExcelFunction(Description = "筛选出列中为正值的行")]
@@ -1154,7 +1154,7 @@ namespace ExcelUDFs
                 [ExcelArgument(Description = "是否使用列标题（默认: FALSE）")] bool useHeaders = false
             )
         {
-            return 筛选条件(dataRange, $"{EscapeColumnName(columnName)} > 0", useHeaders);
+            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') > 0", useHeaders);
         }
 
         [ExcelFunction(Description = "筛选出列中为零值的行")]
@@ -1165,7 +1165,7 @@ namespace ExcelUDFs
                 [ExcelArgument(Description = "是否使用列标题（默认: FALSE）")] bool useHeaders = false
             )
         {
-            return 筛选条件(dataRange, $"{EscapeColumnName(columnName)} = 0", useHeaders);
+            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') = 0", useHeaders);
         }
 
         [ExcelFunction(Description = "筛选出列中非零值的行")]
@@ -1176,7 +1176,7 @@ namespace ExcelUDFs
                 [ExcelArgument(Description = "是否使用列标题（默认: FALSE）")] bool useHeaders = false
             )
         {
-            return 筛选条件(dataRange, $"{EscapeColumnName(columnName)} <> 0", useHeaders);
+            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') <> 0", useHeaders);
         }
 
         [ExcelFunction(Description = "筛选出列中具有动态计算结果的行")]
