@@ -14,7 +14,7 @@ namespace System.Data.OleDb
     /// </summary>
     public static class OleDbSchemaGuid
     {
-        public static readonly Guid Tables = new Guid("c8b52229-5cf3-11ce-ade5-00aa0044773d");
+        public static readonly Guid Tables = Guid.NewGuid();
     }
 
     /// <summary>
