@@ -34,27 +34,33 @@ namespace System.Data.OleDb
 
         public void Open()
         {
-            tableNames = MiniExcel.GetSheetNames(excelFilePath).Select(sheet => sheet + "$").ToArray();
+            var sheetNames = MiniExcel.GetSheetNames(excelFilePath);
+            tableNames = sheetNames.Select(sheetName => sheetName + "$").ToArray();
             Database.Open();
-            foreach (var tableName in tableNames)
+            foreach (var sheetName in sheetNames)
             {
-                var sheet = MiniExcel.QueryAsDataTable(excelFilePath, useHeaderRow: true, sheetName: tableName.TrimEnd('$'));
+                var sheet = MiniExcel.QueryAsDataTable(excelFilePath, useHeaderRow: true, sheetName: sheetName);
                 var columns = sheet.Columns.Cast<DataColumn>().Select(c => Quote(c.ColumnName)).ToArray();
 
                 using (var create = Database.CreateCommand())
                 {
-                    create.CommandText = $"CREATE TABLE {Quote(tableName)} ({string.Join(", ", columns)})";
+                    create.CommandText = $"CREATE TABLE {Quote(sheetName + "$")} ({string.Join(", ", columns)})";
                     create.ExecuteNonQuery();
                 }
 
-                foreach (DataRow row in sheet.Rows)
+                // 一条带参数的 INSERT，逐行换上参数值
+                using (var insert = Database.CreateCommand())
                 {
-                    using (var insert = Database.CreateCommand())
+                    insert.CommandText = $"INSERT INTO {Quote(sheetName + "$")} VALUES ({string.Join(", ", columns.Select((_, i) => "$p" + i))})";
+                    for (int i = 0; i < columns.Length; i++)
                     {
-                        insert.CommandText = $"INSERT INTO {Quote(tableName)} VALUES ({string.Join(", ", columns.Select((_, i) => "$p" + i))})";
+                        insert.Parameters.Add(new SqliteParameter { ParameterName = "$p" + i });
+                    }
+                    foreach (DataRow row in sheet.Rows)
+                    {
                         for (int i = 0; i < columns.Length; i++)
                         {
-                            insert.Parameters.AddWithValue("$p" + i, row[i]);
+                            insert.Parameters[i].Value = row[i];
                         }
                         insert.ExecuteNonQuery();
                     }
