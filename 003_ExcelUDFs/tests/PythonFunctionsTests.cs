@@ -102,18 +102,28 @@ public class PythonFunctionsTests
     }
 
     [Fact]
-    public void 异步执行并缓存结果()
+    public void 异步执行并缓存结果_运行期间不重复启动()
     {
-        string code = $"# {Guid.NewGuid()}\nprint(6*7)";
-        Assert.StartsWith("Python 已在后台异步执行", (string)Run(code, async: true, cache: true));
-
-        var watch = Stopwatch.StartNew();
-        object result;
-        while (!"42".Equals(result = Run(code, async: true, cache: true)) && watch.Elapsed < TimeSpan.FromSeconds(20))
+        string log = Path.GetTempFileName();
+        string code = $"import time\nopen(r'{log}', 'a').write('run\\n')\ntime.sleep(1)\nprint(6*7)";
+        try
         {
-            Thread.Sleep(100);
+            Assert.StartsWith("Python 已在后台异步执行", (string)Run(code, async: true, cache: true));
+
+            var watch = Stopwatch.StartNew();
+            object result;
+            while (!"42".Equals(result = Run(code, async: true, cache: true)) && watch.Elapsed < TimeSpan.FromSeconds(20))
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal("42", result);
+            Thread.Sleep(1000);
+            Assert.Single(File.ReadAllLines(log));
         }
-        Assert.Equal("42", result);
+        finally
+        {
+            File.Delete(log);
+        }
     }
 
     [Fact]

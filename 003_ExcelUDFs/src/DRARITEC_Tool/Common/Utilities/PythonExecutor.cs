@@ -33,6 +33,7 @@ print(json.dumps(scope[name]) if fmt == 'json' else scope[name])";
 
         private readonly bool enableCaching;
         private readonly ConcurrentDictionary<(string, string, bool, string, string), object> cache = new ConcurrentDictionary<(string, string, bool, string, string), object>();
+        private readonly ConcurrentDictionary<(string, string, bool, string, string), Task> running = new ConcurrentDictionary<(string, string, bool, string, string), Task>();
         private readonly object apiLock = new object();
         private HttpListener apiListener;
         private int apiPort;
@@ -105,7 +106,20 @@ print(json.dumps(scope[name]) if fmt == 'json' else scope[name])";
 
             if (asyncExecution)
             {
-                Task.Run(run);
+                if (!caching)
+                {
+                    Task.Run(run);
+                }
+                else
+                {
+                    // 缓存时，同一调用在后台运行期间不再重复启动
+                    var task = new Task<object>(run);
+                    if (running.TryAdd(key, task))
+                    {
+                        task.ContinueWith(_ => running.TryRemove(key, out Task _));
+                        task.Start();
+                    }
+                }
                 return caching ? "Python 已在后台异步执行，完成后再次调用可取得结果" : "Python 已在后台异步执行";
             }
             return run();
