@@ -35,7 +35,8 @@ namespace System.Data.OleDb
         public void Open()
         {
             var sheetNames = MiniExcel.GetSheetNames(excelFilePath);
-            tableNames = sheetNames.Select(sheetName => sheetName + "$").ToArray();
+            // 同 ACE：架构表按表名排序，而不是按工作表在工作簿中的顺序
+            tableNames = sheetNames.Select(sheetName => sheetName + "$").OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToArray();
             Database.Open();
             foreach (var sheetName in sheetNames)
             {

@@ -1,10 +1,11 @@
 using System;
-using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.OleDb;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.VisualBasic.FileIO;
 using MiniExcelLibs;
 using ExcelDna.Integration;
 
@@ -30,13 +31,13 @@ public static class FileHelper
                         f.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
             .ToList();
 
-        ConcurrentBag<object[,]> dataList = new ConcurrentBag<object[,]>();
+        object[][,] dataList = new object[files.Count][,];
 
-        // 并行读取文件
-        Parallel.ForEach(files, file =>
+        // 并行读取文件，结果按文件顺序存放
+        Parallel.For(0, files.Count, i =>
         {
-            var arr = readFileFunc(file, sheetName);
-            dataList.Add(arr);
+            var arr = readFileFunc(files[i], sheetName);
+            dataList[i] = arr;
         });
 
         // 合并所有文件的数据
@@ -71,7 +72,7 @@ public static class FileHelper
 
         using (StreamReader sr = new StreamReader(csvFilePath))
         {
-            string[] headers = sr.ReadLine().Split(',');
+            string[] headers = SplitCsvLine(sr.ReadLine());
             foreach (var header in headers)
             {
                 dataTable.Columns.Add(header.Trim());
@@ -79,7 +80,7 @@ public static class FileHelper
 
             while (!sr.EndOfStream)
             {
-                string[] rows = sr.ReadLine().Split(',');
+                string[] rows = SplitCsvLine(sr.ReadLine());
                 DataRow dr = dataTable.NewRow();
                 for (int i = 0; i < headers.Length && i < rows.Length; i++)
                 {
@@ -94,6 +95,20 @@ public static class FileHelper
     }
 
     /// <summary>
+    /// 拆分一行 CSV：引号内的逗号不拆开，字段两边的引号去掉
+    /// </summary>
+    /// <param name="line">CSV 的一行</param>
+    /// <returns>各字段</returns>
+    private static string[] SplitCsvLine(string line)
+    {
+        using (var parser = new TextFieldParser(new StringReader(line)) { HasFieldsEnclosedInQuotes = true })
+        {
+            parser.SetDelimiters(",");
+            return parser.ReadFields() ?? new[] { "" }; // 空行没有字段
+        }
+    }
+
+    /// <summary>
     /// 使用 ADO.NET 读取 Excel 文件并将其转换为二维数组（Excel 格式）
     /// </summary>
     /// <param name="excelFilePath">Excel 文件路径</param>
@@ -101,11 +116,13 @@ public static class FileHelper
     /// <returns>Excel 格式的二维数组</returns>
     public static object[,] ReadExcelToArrayViaADO(string excelFilePath, string sheetName = null, string sqlQuery = "SELECT *")
     {
-        // 使用 ADO.NET 读取 Excel 文件并转换为 DataTable
-        using (OleDbConnection conn = new OleDbConnection($"Provider=Microsoft.ACE.OLEDB.12.0;Data Source={excelFilePath};Extended Properties=\"Excel 12.0 Xml;HDR=YES;IMEX=1\";"))
+        // 使用 ADO.NET 读取 Excel 文件并转换为 DataTable；旧版 .xls 用 Excel 8.0，.xlsx 用 Excel 12.0 Xml
+        bool isXls = excelFilePath.EndsWith(".xls", StringComparison.OrdinalIgnoreCase);
+        using (OleDbConnection conn = new OleDbConnection($"Provider=Microsoft.ACE.OLEDB.12.0;Data Source={excelFilePath};Extended Properties=\"{(isXls ? "Excel 8.0" : "Excel 12.0 Xml")};HDR=YES;IMEX=1\";"))
         {
             conn.Open();
-            if (string.IsNullOrEmpty(sheetName)) sheetName = conn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null).Rows[0]["TABLE_NAME"].ToString();
+            // 架构表按表名排序（含命名区域），不是工作表的顺序；.xlsx 的第一个工作表由 MiniExcel 按工作簿顺序给出
+            if (string.IsNullOrEmpty(sheetName)) sheetName = isXls ? conn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null).Rows[0]["TABLE_NAME"].ToString() : MiniExcel.GetSheetNames(excelFilePath)[0] + "$";
 
             OleDbDataAdapter dataAdapter = new OleDbDataAdapter($"{sqlQuery} FROM [{sheetName}]", conn);
 
@@ -136,7 +153,7 @@ public static class FileHelper
     /// </summary>
     /// <param name="dataList">多个二维数组</param>
     /// <returns>合并后的二维数组</returns>
-    public static object[,] MergeArrays(ConcurrentBag<object[,]> dataList)
+    public static object[,] MergeArrays(IEnumerable<object[,]> dataList)
     {
         // 合并所有 object[,] 数据到一个大数组中
         int totalRows = dataList.Sum(arr => arr.GetLength(0));

@@ -14,7 +14,7 @@ public class FileReaderTests : IDisposable
     private string WriteCsv()
     {
         string path = Path.Combine(folder, "a.csv");
-        File.WriteAllText(path, "名称,金额\napple,5\nbanana,20\n");
+        File.WriteAllText(path, "名称,金额\n\"apple, red\",5\nbanana,20\n");
         return path;
     }
 
@@ -37,13 +37,15 @@ public class FileReaderTests : IDisposable
     [Fact]
     public void ADO读取CSV_xlsx与文件夹()
     {
-        Assert.Equal(new[] { "apple|5", "banana|20", "名称|金额" }, Rows(FileReader.读取_ADO文件或文件夹(WriteCsv())));
+        Assert.Equal(new[] { "apple, red|5", "banana|20", "名称|金额" }, Rows(FileReader.读取_ADO文件或文件夹(WriteCsv())));
         Assert.Equal(new[] { "cherry|100|x", "date|9|y", "名称|金额|备注" }, Rows(FileReader.读取_ADO文件或文件夹(WriteXlsx())));
 
         var merged = Rows(FileReader.读取_ADO文件或文件夹(folder));
         Assert.Equal(6, merged.Length);
-        Assert.Contains("apple|5|", merged);
+        Assert.Contains("apple, red|5|", merged);
         Assert.Contains("cherry|100|x", merged);
+        // 较窄的块在前时，合并结果取最宽的列数
+        Assert.Equal(new[] { "a|", "b|c" }, Rows(FileHelper.MergeArrays(new[] { new object[,] { { "a" } }, new object[,] { { "b", "c" } } })));
     }
 
     [Fact]
