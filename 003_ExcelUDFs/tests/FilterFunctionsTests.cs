@@ -114,6 +114,7 @@ public class FilterFunctionsTests
     public void 数据治理与异常检测()
     {
         Assert.Equal("cherry,egg", Names(FilterFunctions.筛选_数据治理(Sales, "金额", "min=0;max=50", true)));
+        Assert.Equal("cherry", Names(FilterFunctions.筛选_数据治理(Sales, "金额", "MAX = 50", true)));
         Assert.Equal("cherry", Names(FilterFunctions.筛选_异常检测(Sales, "金额", 2, true)));
     }
 

@@ -60,7 +60,7 @@ namespace ExcelUDFs
             {
                 // Select has already applied the standard part. Here each surviving row is checked
                 // against the regex call, so a row must pass both parts.
-                return filteredRows.AsParallel().Where(row => EvaluateCustomFunctions(row, filterCondition)).ToArray();
+                return filteredRows.AsParallel().AsOrdered().Where(row => EvaluateCustomFunctions(row, filterCondition)).ToArray();
             }
 
             // Without a CustomRegexMatch call, the Select result is returned as is.
@@ -70,8 +70,8 @@ namespace ExcelUDFs
         // 手动解析条件中的标准筛选条件，排除自定义函数部分
         private static string ExtractStandardCondition(string filterCondition)
         {
-            // 简单去除自定义函数调用部分
-            return Regex.Replace(filterCondition, @"CustomRegexMatch\([^\)]+\)", "True");
+            // 简单去除自定义函数调用部分；带引号的模式整体去除，模式中可以有括号
+            return Regex.Replace(filterCondition, @"CustomRegexMatch\([^,]+,\s*'[^']+'\)|CustomRegexMatch\([^\)]+\)", "True");
         }
 
         // 判断条件中是否包含自定义函数
@@ -93,9 +93,9 @@ namespace ExcelUDFs
 
             if (match.Success)
             {
-                // The column text is taken as written, so a bracketed name such as [My Col] keeps
-                // its brackets in the row lookup.
-                string columnName = match.Groups[1].Value.Trim();
+                // The column text may be bracketed, as in Select syntax; [My Col] is looked up as
+                // My Col.
+                string columnName = match.Groups[1].Value.Trim().Trim('[', ']');
                 string pattern = match.Groups[2].Value;
 
                 // 手动进行正则匹配，确保支持列名
@@ -322,9 +322,9 @@ namespace ExcelUDFs
                 [ExcelArgument(Description = "是否使用列标题（默认: FALSE）")] bool useHeaders = false
             )
         {
-            string escapedValue = EscapeValue(substring);
-            // Quotes are doubled by EscapeValue. The text then sits between % wildcards, so it
-            // matches anywhere in the cell.
+            string escapedValue = EscapeValue(EscapeLikeValue(substring));
+            // Quotes are doubled by EscapeValue, and wildcards and brackets are bracketed by
+            // EscapeLikeValue. The text then sits between % wildcards, so it matches anywhere in the cell.
             return 筛选条件(dataRange, $"{EscapeColumnName(columnName)} LIKE '%{escapedValue}%'", useHeaders);
         }
 
@@ -345,7 +345,7 @@ namespace ExcelUDFs
                 [ExcelArgument(Description = "是否使用列标题（默认: FALSE）")] bool useHeaders = false
             )
         {
-            string escapedValue = EscapeValue(substring);
+            string escapedValue = EscapeValue(EscapeLikeValue(substring));
             return 筛选条件(dataRange, $"{EscapeColumnName(columnName)} NOT LIKE '%{escapedValue}%'", useHeaders);
         }
 
@@ -508,11 +508,11 @@ namespace ExcelUDFs
                         string value = parts[1].Trim();
 
                         // Keys are matched case-insensitively in this loop. A min rule adds "<
-                        // min", and a max rule adds "OR > max".
+                        // min", and a max rule adds "OR > max", with the column converted to a number.
                         if (key == "min")
-                            condition += $"{EscapeColumnName(columnName)} < {value} ";
+                            condition += $"Convert({EscapeColumnName(columnName)}, 'System.Double') < {value} ";
                         else if (key == "max")
-                            condition += $"OR {EscapeColumnName(columnName)} > {value} ";
+                            condition += $"OR Convert({EscapeColumnName(columnName)}, 'System.Double') > {value} ";
                     }
                 }
 
@@ -533,11 +533,8 @@ namespace ExcelUDFs
                     return new object[,] { { "无结果" } };
                 }
 
-                // The expression that actually runs is rebuilt here. It reads values only from
-                // segments starting exactly with "min=" or "max=" and defaults to 0 and 100. For
-                // "min=10;max=50" it becomes "Col < 10 OR Col > 50", with Col converted to a number.
-                // For "max=50" alone it becomes "Col < 0 OR Col > 50".
-                condition = $"Convert({EscapeColumnName(columnName)}, 'System.Double') < {(rules.FirstOrDefault(r => r.StartsWith("min="))?.Split('=')[1].Trim() ?? "0")} OR Convert({EscapeColumnName(columnName)}, 'System.Double') > {(rules.FirstOrDefault(r => r.StartsWith("max="))?.Split('=')[1].Trim() ?? "100")}";
+                // For "min=10;max=50" the condition is "Col < 10 OR Col > 50"; for "MAX = 50" alone
+                // it is "Col > 50".
                 return 筛选条件(dataRange, condition, useHeaders);
             }
             catch
@@ -786,13 +783,14 @@ namespace ExcelUDFs
             try
             {
                 var table = dataRange.ToDataTable(useHeaders);
-                // The maximum is found in C#, then used to re-filter the original range with
-                // Select. Any non-numeric cell throws and results in "无结果". All rows tied at the
+                // The maximum is found in C#, then used to re-filter the original range. Any
+                // non-numeric cell throws and results in "无结果". All rows tied at the
                 // maximum are returned.
                 double maxValue = table.AsEnumerable()
                                       .Max(row => Convert.ToDouble(row[columnName]));
-                // The range is converted to a table a second time inside 筛选条件.
-                return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') = {maxValue}", useHeaders);
+                // The range is converted to a table a second time inside 筛选_自定义条件, and each
+                // row is compared with the maximum as a number, not through its text form.
+                return 筛选_自定义条件(dataRange, row => Convert.ToDouble(row[columnName]) == maxValue, useHeaders);
             }
             catch
             {
@@ -813,7 +811,7 @@ namespace ExcelUDFs
                 // Mirrors the maximum filter: all rows tied at the minimum are returned.
                 double minValue = table.AsEnumerable()
                                       .Min(row => Convert.ToDouble(row[columnName]));
-                return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') = {minValue}", useHeaders);
+                return 筛选_自定义条件(dataRange, row => Convert.ToDouble(row[columnName]) == minValue, useHeaders);
             }
             catch
             {
@@ -834,9 +832,8 @@ namespace ExcelUDFs
                 // Conditions are split on every comma, so a single condition containing a comma,
                 // such as an IN list, is broken apart.
                 var conditionList = conditions.Split(',').Select(c => c.Trim()).ToList();
-                // Each piece is joined without parentheses. A piece that itself contains OR
-                // therefore binds under normal AND/OR precedence.
-                string combinedCondition = string.Join(" AND ", conditionList);  // 使用 AND 组合条件
+                // Each piece is put in parentheses, so a piece that itself contains OR stays whole.
+                string combinedCondition = string.Join(" AND ", conditionList.Select(c => $"({c})"));  // 使用 AND 组合条件
                 return 筛选条件(dataRange, combinedCondition, useHeaders);
             }
             catch
@@ -888,7 +885,7 @@ namespace ExcelUDFs
                 [ExcelArgument(Description = "是否使用列标题（默认: FALSE）")] bool useHeaders = false
             )
         {
-            string escapedValue = EscapeValue(startText);
+            string escapedValue = EscapeValue(EscapeLikeValue(startText));
             // Prefix match: the text is followed by a single trailing % wildcard.
             return 筛选条件(dataRange, $"{EscapeColumnName(columnName)} LIKE '{escapedValue}%'", useHeaders);
         }
@@ -902,7 +899,7 @@ namespace ExcelUDFs
                 [ExcelArgument(Description = "是否使用列标题（默认: FALSE）")] bool useHeaders = false
             )
         {
-            string escapedValue = EscapeValue(endText);
+            string escapedValue = EscapeValue(EscapeLikeValue(endText));
             return 筛选条件(dataRange, $"{EscapeColumnName(columnName)} LIKE '%{escapedValue}'", useHeaders);
         }
 
@@ -1256,11 +1253,11 @@ namespace ExcelUDFs
         private static string EscapeColumnName(string columnName)
         {
             // 检查是否需要使用方括号，处理非法字符和关键字
-            if (Regex.IsMatch(columnName, @"\W"))  // 检测非单词字符
+            if (Regex.IsMatch(columnName, @"\W|^\d|^(AND|BETWEEN|CHILD|FALSE|IN|IS|LIKE|NOT|NULL|OR|PARENT|TRUE)$", RegexOptions.IgnoreCase))  // 检测非单词字符、数字开头与关键字
             {
                 // \W matches anything other than a letter, digit or underscore, such as a space or
-                // '-'. Such names are bracketed. Chinese letters count as word characters and stay
-                // unbracketed.
+                // '-'. Such names, names starting with a digit and expression keywords are
+                // bracketed. Chinese letters count as word characters and stay unbracketed.
                 return $"[{columnName}]";  // 使用方括号来包裹列名
             }
             return columnName;
@@ -1271,6 +1268,12 @@ namespace ExcelUDFs
             // Quotes are doubled for use inside a '...' literal in Select expressions. The value
             // must not be null.
             return value.Replace("'", "''"); // 转义单引号
+        }
+
+        private static string EscapeLikeValue(string value)
+        {
+            // LIKE 中的通配符 * 与 % 以及方括号放进方括号，按原字符匹配
+            return Regex.Replace(value, @"[\[\]*%]", "[$0]");
         }
     }
 }
