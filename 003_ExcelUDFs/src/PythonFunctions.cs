@@ -39,8 +39,7 @@ public static class PythonFunctions
         string customVar = customReturnVariable is ExcelMissing || customReturnVariable == null ? null : customReturnVariable.ToString();
         bool cache = !(enableCaching is ExcelMissing) && enableCaching != null && Convert.ToBoolean(enableCaching);
 
-        object result = pythonExecutor.ExecutePython(pythonCode, returnOutputFlag, format, async, showWindow, customVar, cache);
-        return result;
+        return pythonExecutor.ExecutePython(pythonCode, returnOutputFlag, format, async, showWindow, customVar, cache);
     }
 
     /// <summary>
@@ -64,8 +63,7 @@ public static class PythonFunctions
         string customVar = customReturnVariable is ExcelMissing || customReturnVariable == null ? null : customReturnVariable.ToString();
         bool cache = !(enableCaching is ExcelMissing) && enableCaching != null && Convert.ToBoolean(enableCaching);
 
-        object result = pythonExecutor.ExecutePythonByRelativePath(relativePath, returnOutputFlag, format, async, showWindow, customVar, cache);
-        return result;
+        return pythonExecutor.ExecutePythonByRelativePath(relativePath, returnOutputFlag, format, async, showWindow, customVar, cache);
     }
 
     /// <summary>
@@ -89,8 +87,7 @@ public static class PythonFunctions
         string customVar = customReturnVariable is ExcelMissing || customReturnVariable == null ? null : customReturnVariable.ToString();
         bool cache = !(enableCaching is ExcelMissing) && enableCaching != null && Convert.ToBoolean(enableCaching);
 
-        object result = pythonExecutor.ExecutePythonByAbsolutePath(absolutePath, returnOutputFlag, format, async, showWindow, customVar, cache);
-        return result;
+        return pythonExecutor.ExecutePythonByAbsolutePath(absolutePath, returnOutputFlag, format, async, showWindow, customVar, cache);
     }
 
     /// <summary>

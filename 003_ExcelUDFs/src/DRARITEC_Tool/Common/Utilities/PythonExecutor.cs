@@ -287,7 +287,7 @@ print(json.dumps(scope[name]) if fmt == 'json' else scope[name])";
         {
             lock (apiLock)
             {
-                return apiListener != null ? apiPort : (int?)null;
+                return apiListener != null ? apiPort : null;
             }
         }
 
