@@ -114,7 +114,7 @@ public static class JSONFunctions
     private static object[,] ConvertJArrayToExcelArray(JArray jsonArray)
     {
         int rowCount = jsonArray.Count;
-        int colCount = (jsonArray[0] is JArray) ? ((JArray)jsonArray[0]).Count : 1;
+        int colCount = jsonArray[0] is JArray firstRow ? firstRow.Count : 1;
 
         object[,] excelArray = new object[rowCount, colCount];
         for (int i = 0; i < rowCount; i++)
