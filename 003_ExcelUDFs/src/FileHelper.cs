@@ -36,8 +36,7 @@ public static class FileHelper
         // 并行读取文件，结果按文件顺序存放
         Parallel.For(0, files.Count, i =>
         {
-            var arr = readFileFunc(files[i], sheetName);
-            dataList[i] = arr;
+            dataList[i] = readFileFunc(files[i], sheetName);
         });
 
         // 合并所有文件的数据
@@ -80,11 +79,11 @@ public static class FileHelper
 
             while (!sr.EndOfStream)
             {
-                string[] rows = SplitCsvLine(sr.ReadLine());
+                string[] fields = SplitCsvLine(sr.ReadLine());
                 DataRow dr = dataTable.NewRow();
-                for (int i = 0; i < headers.Length && i < rows.Length; i++)
+                for (int i = 0; i < headers.Length && i < fields.Length; i++)
                 {
-                    dr[i] = rows[i].Trim();
+                    dr[i] = fields[i].Trim();
                 }
 
                 dataTable.Rows.Add(dr);
