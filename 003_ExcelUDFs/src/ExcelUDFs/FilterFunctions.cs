@@ -215,7 +215,7 @@ namespace ExcelUDFs
         {
             // Numeric comparison against the threshold is strict, so a value equal to the
             // threshold is excluded.
-            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') > {threshold}", useHeaders);
+            return 筛选条件(dataRange, $"{NumericColumn(columnName)} > {threshold}", useHeaders);
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace ExcelUDFs
                 [ExcelArgument(Description = "是否使用列标题（默认: FALSE）")] bool useHeaders = false
             )
         {
-            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') < {threshold}", useHeaders);
+            return 筛选条件(dataRange, $"{NumericColumn(columnName)} < {threshold}", useHeaders);
         }
 
         /// <summary>
@@ -258,7 +258,7 @@ namespace ExcelUDFs
             )
         {
             // Both ends are inclusive. With min 10 and max 20, the values 10 and 20 are kept.
-            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') >= {minValue} AND Convert({EscapeColumnName(columnName)}, 'System.Double') <= {maxValue}", useHeaders);
+            return 筛选条件(dataRange, $"{NumericColumn(columnName)} >= {minValue} AND {NumericColumn(columnName)} <= {maxValue}", useHeaders);
         }
 
         /// <summary>
@@ -510,9 +510,9 @@ namespace ExcelUDFs
                         // Keys are matched case-insensitively in this loop. A min rule adds "<
                         // min", and a max rule adds "OR > max", with the column converted to a number.
                         if (key == "min")
-                            condition += $"Convert({EscapeColumnName(columnName)}, 'System.Double') < {value} ";
+                            condition += $"{NumericColumn(columnName)} < {value} ";
                         else if (key == "max")
-                            condition += $"OR Convert({EscapeColumnName(columnName)}, 'System.Double') > {value} ";
+                            condition += $"OR {NumericColumn(columnName)} > {value} ";
                     }
                 }
 
@@ -1129,7 +1129,7 @@ namespace ExcelUDFs
             )
         {
             // Zero is included here but excluded from 筛选_正值 and 筛选_负值.
-            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') >= 0", useHeaders);
+            return 筛选条件(dataRange, $"{NumericColumn(columnName)} >= 0", useHeaders);
         }
 
         [ExcelFunction(Description = "筛选出列中为负值的行")]
@@ -1140,7 +1140,7 @@ namespace ExcelUDFs
                 [ExcelArgument(Description = "是否使用列标题（默认: FALSE）")] bool useHeaders = false
             )
         {
-            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') < 0", useHeaders);
+            return 筛选条件(dataRange, $"{NumericColumn(columnName)} < 0", useHeaders);
         }
 
         [ExcelFunction(Description = "筛选出列中为正值的行")]
@@ -1151,7 +1151,7 @@ namespace ExcelUDFs
                 [ExcelArgument(Description = "是否使用列标题（默认: FALSE）")] bool useHeaders = false
             )
         {
-            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') > 0", useHeaders);
+            return 筛选条件(dataRange, $"{NumericColumn(columnName)} > 0", useHeaders);
         }
 
         [ExcelFunction(Description = "筛选出列中为零值的行")]
@@ -1162,7 +1162,7 @@ namespace ExcelUDFs
                 [ExcelArgument(Description = "是否使用列标题（默认: FALSE）")] bool useHeaders = false
             )
         {
-            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') = 0", useHeaders);
+            return 筛选条件(dataRange, $"{NumericColumn(columnName)} = 0", useHeaders);
         }
 
         [ExcelFunction(Description = "筛选出列中非零值的行")]
@@ -1173,7 +1173,7 @@ namespace ExcelUDFs
                 [ExcelArgument(Description = "是否使用列标题（默认: FALSE）")] bool useHeaders = false
             )
         {
-            return 筛选条件(dataRange, $"Convert({EscapeColumnName(columnName)}, 'System.Double') <> 0", useHeaders);
+            return 筛选条件(dataRange, $"{NumericColumn(columnName)} <> 0", useHeaders);
         }
 
         [ExcelFunction(Description = "筛选出列中具有动态计算结果的行")]
@@ -1261,6 +1261,12 @@ namespace ExcelUDFs
                 return $"[{columnName}]";  // 使用方括号来包裹列名
             }
             return columnName;
+        }
+
+        private static string NumericColumn(string columnName)
+        {
+            // 列转换为数字后再比较，而不是按文本比较
+            return $"Convert({EscapeColumnName(columnName)}, 'System.Double')";
         }
 
         private static string EscapeValue(string value)
