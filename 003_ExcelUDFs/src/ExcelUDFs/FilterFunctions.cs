@@ -67,11 +67,14 @@ namespace ExcelUDFs
             return filteredRows;
         }
 
+        // CustomRegexMatch(列名, '模式') 调用：第 1 组为列名，第 2 组为模式
+        private const string CustomRegexMatchCall = @"CustomRegexMatch\(([^,]+),\s*'([^']+)'\)";
+
         // 手动解析条件中的标准筛选条件，排除自定义函数部分
         private static string ExtractStandardCondition(string filterCondition)
         {
             // 简单去除自定义函数调用部分；带引号的模式整体去除，模式中可以有括号
-            return Regex.Replace(filterCondition, @"CustomRegexMatch\([^,]+,\s*'[^']+'\)|CustomRegexMatch\([^\)]+\)", "True");
+            return Regex.Replace(filterCondition, CustomRegexMatchCall + @"|CustomRegexMatch\([^\)]+\)", "True");
         }
 
         // 判断条件中是否包含自定义函数
@@ -86,7 +89,7 @@ namespace ExcelUDFs
         private static bool EvaluateCustomFunctions(DataRow row, string filterCondition)
         {
             // 自定义函数是 CustomRegexMatch
-            Regex regex = new Regex(@"CustomRegexMatch\(([^,]+),\s*'([^']+)'\)");
+            Regex regex = new Regex(CustomRegexMatchCall);
             // Only the first CustomRegexMatch call in the condition is evaluated. The pattern must
             // be in single quotes and contain no quote itself.
             Match match = regex.Match(filterCondition);
